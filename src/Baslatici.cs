@@ -207,7 +207,8 @@ internal static class Baslatici
         }
         else
         {
-            Process.Start(url);
+            try { Process.Start(url); }
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", url); } // Mono (Linux) adresi kabukla açamazsa
             MessageBox.Show("CNC Programlama Eğitim Simülatörü tarayıcıda açıldı.\n\nProgramla işiniz bitince bu pencereyi kapatın (Tamam).", "CNC Programlama Eğitim Simülatörü", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         try { dinleyici.Stop(); } catch { }
