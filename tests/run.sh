@@ -1,0 +1,65 @@
+#!/bin/bash
+# Programın işlerini sınar: her sınama derlenmiş exe'yi kendi süreci olarak Mono ile başlatır,
+# tarayıcı yerine argümanlarını yazıp bekleyen bir betikle.
+BASLATMA=1 . "$(dirname "$0")/../baslat.sh" || exit 1
+set +e
+trap 'kill $EKRAN 2>/dev/null; pkill -f "$EXE"' EXIT
+gecen=0; kalan=0
+dene() { if eval "$2"; then gecen=$((gecen + 1)); echo "ok: $1"; else kalan=$((kalan + 1)); echo "HATA: $1"; fi; }
+# Sınama klasörü D: TMPDIR, tarayıcı yerine geçen betik ($1 komutunu çalıştırır; yoksa bekler).
+yeni() {
+  D=$(mktemp -d); mkdir -p "$D/tmp/cnc-guncelle" "$D/xdg/Google/Chrome/Application" "$D/bin"
+  printf '#!/bin/sh\necho "$@" >> %s/arg\necho $$ > %s/pid\nexec %s\n' "$D" "$D" "${1:-sleep 600}" > "$D/xdg/Google/Chrome/Application/chrome.exe"
+  chmod +x "$D/xdg/Google/Chrome/Application/chrome.exe"
+}
+calistir() { TMPDIR=$D/tmp XDG_DATA_HOME=$D/xdg PATH=$D/bin:$PATH mono "${@:-$EXE}" & P=$!; }
+bekle() { for i in $(seq 100); do eval "$1" && return 0; sleep 0.2; done; return 1; }
+bitti() { bekle "! kill -0 $P 2>/dev/null"; }
+kutu() { xwininfo -root -tree | grep -q "CNC Programlama"; }
+tamam() { xdotool search --name "CNC Programlama" windowactivate --sync key Return; }
+U=http://127.0.0.1:47384
+
+# İş 1 ve 3: başlangıç, eski güncellemelerin silinmesi, sayfanın sunulması, tarayıcıyla birlikte bitiş.
+sayfa_sunulur() {
+  curl -sf $U/ | gunzip | grep -q "/pencere?" && curl -s $U/ | gunzip | grep -q "/guncelle?" &&
+  curl -sf $U/index.html | gunzip | grep -q "/pencere?" && curl -sf "$U/?a=1" | gunzip | grep -q "/guncelle?" &&
+  [ "$(curl -s -o /dev/null -w '%{http_code}' $U/yok)" = 404 ] &&
+  exec 3<>/dev/tcp/127.0.0.1/47384 && printf 'HEAD / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n' >&3 && cat <&3 > "$D/bas" &&
+  grep -q "200 OK" "$D/bas" && [ "$(tail -c 4 "$D/bas" | od -An -tx1 | tr -d ' ')" = 0d0a0d0a ]
+}
+yeni; touch -d '-25 hours' "$D/tmp/cnc-guncelle/eski.exe"; touch "$D/tmp/cnc-guncelle/yeni.exe"
+calistir; bekle "[ -s $D/arg ]"
+dene "tarayıcı uygulama penceresiyle açılır" 'grep -q -- "--app=$U/ " $D/arg'
+dene "24 saatten eski güncelleme silinir, yenisi kalır" '[ ! -e $D/tmp/cnc-guncelle/eski.exe ] && [ -e $D/tmp/cnc-guncelle/yeni.exe ]'
+dene "sayfa gzip ile sunulur, başka yol 404, HEAD gövdesiz" sayfa_sunulur
+kill "$(cat "$D/pid")"
+dene "tarayıcı kapanınca program biter" bitti
+
+# Bağlantı noktası doluysa başka bir nokta tarayıcıya verilir.
+python3 -c 'import socket,time; s=socket.socket(); s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1); s.bind(("127.0.0.1",47384)); s.listen(); time.sleep(30)' & Q=$!
+yeni; sleep 0.5; calistir; bekle "[ -s $D/arg ]"
+PORT=$(grep -o '127.0.0.1:[0-9]*' "$D/arg" | cut -d: -f2)
+dene "dolu bağlantı noktasında başka noktadan sunar" '[ "$PORT" != 47384 ] && curl -sf http://127.0.0.1:$PORT/ | gunzip | grep -q /pencere'
+kill "$(cat "$D/pid")" $Q; bitti
+
+# İş 2: Chrome yoksa adres varsayılan tarayıcıya (xdg-open) gider, bilgi kutusu açıkken sayfa sunulur.
+yeni; rm -r "$D/xdg/Google"
+printf '#!/bin/sh\necho "$1" > %s/acilan\n' "$D" > "$D/bin/xdg-open"; chmod +x "$D/bin/xdg-open"
+calistir
+dene "Chrome yokken adres xdg-open ile açılır, bilgi kutusu açıkken sayfa sunulur" 'bekle kutu && kill -0 $P && [ "$(cat $D/acilan)" = $U/ ] && curl -sf $U/ | gunzip | grep -q /pencere'
+tamam; dene "bilgi kutusunun Tamam'ı programı bitirir" bitti
+
+# İş 7: sayfa kaynağı bozuksa hata kutusu çıkar, sunucu açılmaz.
+yeni; cp "$EXE" "$D/bozuk.exe"
+python3 - "$D/bozuk.exe" "$KOK/src/obj/Debug/net48/sayfa.bin" <<'PY'
+import sys
+exe = bytearray(open(sys.argv[1], 'rb').read()); kaynak = open(sys.argv[2], 'rb').read()
+i = exe.find(kaynak) + len(kaynak) - 17  # son blok dolgusu geçersiz olsun
+exe[i] ^= 0xFF; open(sys.argv[1], 'wb').write(exe)
+PY
+calistir "$D/bozuk.exe"
+dene "bozuk kaynakta hata kutusu, sunucu ve tarayıcı yok" 'bekle kutu && kill -0 $P && ! curl -s $U/ && [ ! -e $D/arg ]'
+tamam; dene "hata kutusunun Tamam'ı programı bitirir" bitti
+
+echo "$gecen passed, $kalan failed"
+[ "$kalan" = 0 ]
