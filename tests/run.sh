@@ -61,5 +61,16 @@ calistir "$D/bozuk.exe"
 dene "bozuk kaynakta hata kutusu, sunucu ve tarayıcı yok" 'bekle kutu && kill -0 $P && ! curl -s $U/ && [ ! -e $D/arg ]'
 tamam; dene "hata kutusunun Tamam'ı programı bitirir" bitti
 
+# İş 4: pencere komutları, user32 yerine geçenle openbox altındaki pencereyi değiştirir.
+yeni "xmessage -title Deneme-Penceresi pencere"; calistir; bekle "xprop -name Deneme-Penceresi WM_STATE 2>/dev/null | grep -q Normal"
+pencere() { [ "$(curl -s -o /dev/null -w '%{http_code}' "$U/pencere?k=$1&t=Deneme-Penceresi&f=0")" = 204 ] && sleep 1; }
+durum() { xprop -name Deneme-Penceresi WM_STATE _NET_WM_STATE; }
+read X Y W H < <(xprop -root _NET_WORKAREA | tr -d , | cut -d' ' -f3-6)
+read x y w h < <(pencere normal && xwininfo -name Deneme-Penceresi | awk '/Absolute upper-left X/{x=$NF} /Absolute upper-left Y/{y=$NF} /Width/{w=$NF} /Height/{h=$NF} END{print x, y, w, h}')
+dene "normal: çalışma alanının %72 x %78'i, ortada" '[ "$w $h" = "$((W * 72 / 100)) $((H * 78 / 100))" ] && [ $(((x + w / 2 - X - W / 2) ** 2 + (y + h / 2 - Y - H / 2) ** 2)) -lt 900 ]'
+dene "kucult: simge durumuna iner" 'pencere kucult && durum | grep -q Iconic'
+dene "buyut: simgeden çıkıp ekranı kaplar" 'pencere buyut && s=$(durum) && [[ $s == *MAXIMIZED_HORZ* && $s != *Iconic* ]]'
+kill "$(cat "$D/pid")"; bitti
+
 echo "$gecen passed, $kalan failed"
 [ "$kalan" = 0 ]
