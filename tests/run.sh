@@ -1,9 +1,9 @@
 #!/bin/bash
 # Programın işlerini sınar: her sınama derlenmiş exe'yi kendi süreci olarak Mono ile başlatır,
 # tarayıcı yerine argümanlarını yazıp bekleyen bir betikle.
-BASLATMA=1 . "$(dirname "$0")/../baslat.sh" || exit 1
+INDIR=$(mktemp -d); BASLATMA=1 . "$(dirname "$0")/../baslat.sh" || exit 1
 set +e
-trap 'kill $EKRAN 2>/dev/null; pkill -f "$EXE"' EXIT
+trap 'kill $ARKA 2>/dev/null; pkill -f "$EXE"' EXIT
 gecen=0; kalan=0
 dene() { if eval "$2"; then gecen=$((gecen + 1)); echo "ok: $1"; else kalan=$((kalan + 1)); echo "HATA: $1"; fi; }
 # Sınama klasörü D: TMPDIR, tarayıcı yerine geçen betik ($1 komutunu çalıştırır; yoksa bekler).
@@ -70,6 +70,27 @@ read x y w h < <(pencere normal && xwininfo -name Deneme-Penceresi | awk '/Absol
 dene "normal: çalışma alanının %72 x %78'i, ortada" '[ "$w $h" = "$((W * 72 / 100)) $((H * 78 / 100))" ] && [ $(((x + w / 2 - X - W / 2) ** 2 + (y + h / 2 - Y - H / 2) ** 2)) -lt 900 ]'
 dene "kucult: simge durumuna iner" 'pencere kucult && durum | grep -q Iconic'
 dene "buyut: simgeden çıkıp ekranı kaplar" 'pencere buyut && s=$(durum) && [[ $s == *MAXIMIZED_HORZ* && $s != *Iconic* ]]'
+kill "$(cat "$D/pid")"; bitti
+
+# İş 5 ve 6: güncelleme sitenin yerine geçenden indirilir, denetlenir, çalışan kopyanın yerine geçip yeniden başlar.
+guncelle() { curl -s -o "$D/cevap" -w '%{http_code}' -H "Host: ${3:-127.0.0.1:47384}" "$U/guncelle?u=$1&sha=$2"; }
+SITE=https://pellelin.com/indir
+{ cat "$EXE"; head -c 300000 /dev/zero; } > "$INDIR/yeni.exe"; SHA=$(sha256sum "$INDIR/yeni.exe" | cut -d' ' -f1)
+yeni; cp "$EXE" "$D/CNC-Egitim.exe"; calistir "$D/CNC-Egitim.exe"; bekle "[ -s $D/arg ]"
+dene "güncelleme 200 ok ile kabul edilir" '[ "$(guncelle $SITE/yeni.exe $SHA)" = 200 ] && [ "$(cat $D/cevap)" = ok ]'
+dene "yeni sürüm eskinin yerine geçer, tarayıcı yeniden açılır" 'bekle "[ \$(wc -l < $D/arg) = 2 ]" && cmp -s "$D/CNC-Egitim.exe" "$INDIR/yeni.exe"'
+kill "$(cat "$D/pid")"; bekle "! pgrep -f $D/CNC-Egitim.exe >/dev/null"
+
+# Güncellemenin denetimleri: her biri 500 ve kendi hata metni; program dosyası değişmez.
+head -c 100000 "$INDIR/yeni.exe" > "$INDIR/kucuk.exe"
+{ printf XX; tail -c +3 "$INDIR/yeni.exe"; } > "$INDIR/mzsiz.exe"
+{ printf MZ; head -c 300000 /dev/zero; } > "$INDIR/sirketsiz.exe"
+red() { M=$1; shift; [ "$(guncelle "$@")" = 500 ] && [ "$(cat $D/cevap)" = "$M" ] && cmp -s "$D/CNC-Egitim.exe" "$EXE"; }
+yeni; cp "$EXE" "$D/CNC-Egitim.exe"; calistir "$D/CNC-Egitim.exe"; bekle "[ -s $D/arg ]"
+G="hata: İndirilen dosya geçerli bir program değil."
+dene "denetimler: özet, adres, boyut, MZ, şirket adı, Host" 'red "hata: Dosya özeti uyuşmuyor, güncelleme iptal edildi." $SITE/yeni.exe $(printf %064d 0) &&
+  red "hata: Güvenilmeyen güncelleme adresi." https://example.com/indir/yeni.exe && red "$G" $SITE/kucuk.exe && red "$G" $SITE/mzsiz.exe &&
+  red "hata: İndirilen dosya bu programa ait görünmüyor." $SITE/sirketsiz.exe && red "hata: Geçersiz istek." $SITE/yeni.exe $SHA localhost:47384'
 kill "$(cat "$D/pid")"; bitti
 
 echo "$gecen passed, $kalan failed"
