@@ -288,6 +288,8 @@ internal static class Baslatici
                 string ilkSatir = sb.ToString().Split('\n')[0];
                 string[] parca = ilkSatir.Split(' ');
                 string yol = parca.Length > 1 ? parca[1] : "/";
+                // Komutlar yalnızca kendi sayfamızdan gelir; başka sitelerin istekleri yok sayılır.
+                bool ayniKaynak = sb.ToString().IndexOf("\r\nSec-Fetch-Site: same-origin", StringComparison.OrdinalIgnoreCase) >= 0;
 
                 if (yol.StartsWith("/pencere?"))
                 {
@@ -295,13 +297,13 @@ internal static class Baslatici
                     bool tfP = Sorgu(yol, "f") == "1";
                     byte[] gP = Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
                     ag.Write(gP, 0, gP.Length); ag.Flush();
-                    try { PencereKomutu(kPencere, tP, tfP); } catch { }
+                    try { if (ayniKaynak) PencereKomutu(kPencere, tP, tfP); } catch { }
                     return;
                 }
                 if (yol.StartsWith("/guncelle?"))
                 {
                     string istekP = sb.ToString();
-                    bool tamam = istekP.IndexOf("\r\nHost: 127.0.0.1", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool tamam = ayniKaynak && istekP.IndexOf("\r\nHost: 127.0.0.1:", StringComparison.OrdinalIgnoreCase) >= 0;
                     string durum = tamam ? Guncelle(Sorgu(yol, "u"), Sorgu(yol, "sha")) : "hata: Geçersiz istek.";
                     bool hazir = durum == "ok";
                     byte[] altB = Encoding.UTF8.GetBytes(durum);

@@ -63,17 +63,17 @@ tamam; dene "hata kutusunun Tamam'ı programı bitirir" bitti
 
 # İş 4: pencere komutları, user32 yerine geçenle openbox altındaki pencereyi değiştirir.
 yeni "xmessage -title Deneme-Penceresi pencere"; calistir; bekle "xprop -name Deneme-Penceresi WM_STATE 2>/dev/null | grep -q Normal"
-pencere() { [ "$(curl -s -o /dev/null -w '%{http_code}' "$U/pencere?k=$1&t=Deneme-Penceresi&f=0")" = 204 ] && sleep 1; }
+pencere() { [ "$(curl -s -o /dev/null -w '%{http_code}' -H "Sec-Fetch-Site: ${2:-same-origin}" "$U/pencere?k=$1&t=Deneme-Penceresi&f=0")" = 204 ] && sleep 1; }
 durum() { xprop -name Deneme-Penceresi WM_STATE _NET_WM_STATE; }
 read X Y W H < <(xprop -root _NET_WORKAREA | tr -d , | cut -d' ' -f3-6)
 read x y w h < <(pencere normal && xwininfo -name Deneme-Penceresi | awk '/Absolute upper-left X/{x=$NF} /Absolute upper-left Y/{y=$NF} /Width/{w=$NF} /Height/{h=$NF} END{print x, y, w, h}')
 dene "normal: çalışma alanının %72 x %78'i, ortada" '[ "$w $h" = "$((W * 72 / 100)) $((H * 78 / 100))" ] && [ $(((x + w / 2 - X - W / 2) ** 2 + (y + h / 2 - Y - H / 2) ** 2)) -lt 900 ]'
-dene "kucult: simge durumuna iner" 'pencere kucult && durum | grep -q Iconic'
+dene "kucult: simge durumuna iner, başka sitenin isteğiyle inmez" 'pencere kucult cross-site && ! durum | grep -q Iconic && pencere kucult && durum | grep -q Iconic'
 dene "buyut: simgeden çıkıp ekranı kaplar" 'pencere buyut && s=$(durum) && [[ $s == *MAXIMIZED_HORZ* && $s != *Iconic* ]]'
 kill "$(cat "$D/pid")"; bitti
 
 # İş 5 ve 6: güncelleme sitenin yerine geçenden indirilir, denetlenir, çalışan kopyanın yerine geçip yeniden başlar.
-guncelle() { curl -s -o "$D/cevap" -w '%{http_code}' -H "Host: ${3:-127.0.0.1:47384}" "$U/guncelle?u=$1&sha=$2"; }
+guncelle() { curl -s -o "$D/cevap" -w '%{http_code}' -H "Host: ${3:-127.0.0.1:47384}" -H "Sec-Fetch-Site: ${4:-same-origin}" "$U/guncelle?u=$1&sha=$2"; }
 SITE=https://pellelin.com/indir
 { cat "$EXE"; head -c 300000 /dev/zero; } > "$INDIR/yeni.exe"; SHA=$(sha256sum "$INDIR/yeni.exe" | cut -d' ' -f1)
 yeni; cp "$EXE" "$D/CNC-Egitim.exe"; calistir "$D/CNC-Egitim.exe"; bekle "[ -s $D/arg ]"
@@ -88,9 +88,10 @@ head -c 100000 "$INDIR/yeni.exe" > "$INDIR/kucuk.exe"
 red() { M=$1; shift; [ "$(guncelle "$@")" = 500 ] && [ "$(cat $D/cevap)" = "$M" ] && cmp -s "$D/CNC-Egitim.exe" "$EXE"; }
 yeni; cp "$EXE" "$D/CNC-Egitim.exe"; calistir "$D/CNC-Egitim.exe"; bekle "[ -s $D/arg ]"
 G="hata: İndirilen dosya geçerli bir program değil."
-dene "denetimler: özet, adres, boyut, MZ, şirket adı, Host" 'red "hata: Dosya özeti uyuşmuyor, güncelleme iptal edildi." $SITE/yeni.exe $(printf %064d 0) &&
+dene "denetimler: özet, adres, boyut, MZ, şirket adı, Host, başka site" 'red "hata: Dosya özeti uyuşmuyor, güncelleme iptal edildi." $SITE/yeni.exe $(printf %064d 0) &&
   red "hata: Güvenilmeyen güncelleme adresi." https://example.com/indir/yeni.exe && red "$G" $SITE/kucuk.exe && red "$G" $SITE/mzsiz.exe &&
-  red "hata: İndirilen dosya bu programa ait görünmüyor." $SITE/sirketsiz.exe && red "hata: Geçersiz istek." $SITE/yeni.exe $SHA localhost:47384'
+  red "hata: İndirilen dosya bu programa ait görünmüyor." $SITE/sirketsiz.exe && red "hata: Geçersiz istek." $SITE/yeni.exe $SHA localhost:47384 &&
+  red "hata: Geçersiz istek." $SITE/yeni.exe $SHA 127.0.0.1:47384 cross-site'
 kill "$(cat "$D/pid")"; bitti
 
 echo "$gecen passed, $kalan failed"
