@@ -150,7 +150,7 @@ internal static class Baslatici
             try { if (tarayiciSureci != null && !tarayiciSureci.HasExited) tarayiciSureci.Kill(); } catch { }
             Environment.Exit(0);
         }
-        catch { }
+        catch (Exception h) { MessageBox.Show("Güncelleme başlatılamadı (" + h.Message + ").", "Güncelleme", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 
     private static void Degistir(int pid, string eski)
