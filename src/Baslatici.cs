@@ -87,11 +87,11 @@ internal static class Baslatici
     {
         int s = yol.IndexOf('?');
         if (s < 0) return "";
-        string[] lar = yol.Substring(s + 1).Split('&');
-        foreach (string pth in lar)
+        string[] ciftler = yol.Substring(s + 1).Split('&');
+        foreach (string cift in ciftler)
         {
-            int e = pth.IndexOf('=');
-            if (e > 0 && pth.Substring(0, e) == ad) return Uri.UnescapeDataString(pth.Substring(e + 1).Replace('+', ' '));
+            int e = cift.IndexOf('=');
+            if (e > 0 && cift.Substring(0, e) == ad) return Uri.UnescapeDataString(cift.Substring(e + 1).Replace('+', ' '));
         }
         return "";
     }
