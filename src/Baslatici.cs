@@ -35,9 +35,9 @@ internal static class Baslatici
     // Başlığı eşleşen pencereyi ara; yoksa aynı işleme ait görünür pencereyi al.
     private static IntPtr PencereBul(string baslik)
     {
-        IntPtr bulunan = IntPtr.Zero, surec = IntPtr.Zero;
-        uint pidT = 0;
-        try { if (tarayiciSureci != null && !tarayiciSureci.HasExited) pidT = (uint)tarayiciSureci.Id; }
+        IntPtr bulunan = IntPtr.Zero, surecPenceresi = IntPtr.Zero;
+        uint tarayiciPid = 0;
+        try { if (tarayiciSureci != null && !tarayiciSureci.HasExited) tarayiciPid = (uint)tarayiciSureci.Id; }
         catch { }
         EnumWindows(delegate(IntPtr h, IntPtr l)
         {
@@ -48,10 +48,10 @@ internal static class Baslatici
             if (t.Length == 0) return true;
             if (baslik.Length > 0 && t.IndexOf(baslik, StringComparison.Ordinal) >= 0) { bulunan = h; return false; }
             uint pid; GetWindowThreadProcessId(h, out pid);
-            if (pidT != 0 && pid == pidT && surec == IntPtr.Zero) surec = h;
+            if (tarayiciPid != 0 && pid == tarayiciPid && surecPenceresi == IntPtr.Zero) surecPenceresi = h;
             return true;
         }, IntPtr.Zero);
-        return bulunan != IntPtr.Zero ? bulunan : surec;
+        return bulunan != IntPtr.Zero ? bulunan : surecPenceresi;
     }
 
     private static void F11(IntPtr h)
