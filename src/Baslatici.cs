@@ -104,21 +104,20 @@ internal static class Baslatici
             Uri u = new Uri(url);
             bool guvenli = u.Scheme == "https" && (u.Host == "pellelin.com" || u.Host == "www.pellelin.com") && u.AbsolutePath.StartsWith("/indir/") && u.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
             if (!guvenli) return "hata: Güvenilmeyen güncelleme adresi.";
-            try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12; } catch { }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; } catch { }
             string dir = Path.Combine(Path.GetTempPath(), "cnc-guncelle");
             Directory.CreateDirectory(dir);
             string dosya = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".exe");
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(u);
             req.UserAgent = "CNC-Egitim-Guncelleme";
             req.Timeout = 30000; req.ReadWriteTimeout = 30000;
-            byte[] tampon;
             long toplam = 0;
             using (WebResponse cevap = req.GetResponse())
             using (Stream akis = cevap.GetResponseStream())
-            using (FileStream akis2 = File.Create(dosya))
+            using (FileStream dosyaAkisi = File.Create(dosya))
             {
-                tampon = new byte[65536]; int n;
-                while ((n = akis.Read(tampon, 0, tampon.Length)) > 0) { akis2.Write(tampon, 0, n); toplam += n; if (toplam > 62914560) { akis2.Close(); File.Delete(dosya); return "hata: Dosya beklenenden büyük."; } }
+                byte[] tampon = new byte[65536]; int n;
+                while ((n = akis.Read(tampon, 0, tampon.Length)) > 0) { dosyaAkisi.Write(tampon, 0, n); toplam += n; if (toplam > 62914560) { dosyaAkisi.Close(); File.Delete(dosya); return "hata: Dosya beklenenden büyük."; } }
             }
             FileInfo fi = new FileInfo(dosya);
             byte[] ilk = new byte[2];
