@@ -30,7 +30,6 @@ internal static class Baslatici
     private static byte[] sayfa;
     private static Process tarayiciSureci;
     private static string yeniDosya; // güncelleme için indirilen dosya
-    private static WaitCallback g;
 
     // Başlığı eşleşen pencereyi ara; yoksa aynı işleme ait görünür pencereyi al.
     private static IntPtr PencereBul(string baslik)
@@ -200,9 +199,8 @@ internal static class Baslatici
             ProcessStartInfo psi = new ProcessStartInfo(tarayici,
                 "--app=" + url + " --user-data-dir=\"" + profil + "\" --no-first-run --no-default-browser-check --disable-background-mode --disable-extensions --start-maximized --start-fullscreen");
             psi.UseShellExecute = false;
-            Process surec = Process.Start(psi);
-            tarayiciSureci = surec;
-            surec.WaitForExit();
+            tarayiciSureci = Process.Start(psi);
+            tarayiciSureci.WaitForExit();
         }
         else
         {
