@@ -290,35 +290,34 @@ internal static class Baslatici
 
                 if (yol.StartsWith("/pencere?"))
                 {
-                    string kPencere = Sorgu(yol, "k"), tP = Sorgu(yol, "t");
-                    bool tfP = Sorgu(yol, "f") == "1";
-                    byte[] gP = Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
-                    ag.Write(gP, 0, gP.Length); ag.Flush();
-                    try { if (ayniKaynak) PencereKomutu(kPencere, tP, tfP); } catch { }
+                    string komut = Sorgu(yol, "k"), pencereBasligi = Sorgu(yol, "t");
+                    bool tamEkranda = Sorgu(yol, "f") == "1";
+                    byte[] cevap = Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
+                    ag.Write(cevap, 0, cevap.Length); ag.Flush();
+                    try { if (ayniKaynak) PencereKomutu(komut, pencereBasligi, tamEkranda); } catch { }
                     return;
                 }
                 if (yol.StartsWith("/guncelle?"))
                 {
-                    string istekP = sb.ToString();
-                    bool tamam = ayniKaynak && istekP.IndexOf("\r\nHost: 127.0.0.1:", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool tamam = ayniKaynak && sb.ToString().IndexOf("\r\nHost: 127.0.0.1:", StringComparison.OrdinalIgnoreCase) >= 0;
                     string durum = tamam ? Guncelle(Sorgu(yol, "u"), Sorgu(yol, "sha")) : "hata: Geçersiz istek.";
                     bool hazir = durum == "ok";
-                    byte[] altB = Encoding.UTF8.GetBytes(durum);
-                    string baslikP = "HTTP/1.1 " + (hazir ? "200 OK" : "500 Internal Server Error") + "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + altB.Length + "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
-                    byte[] gonderP = Encoding.ASCII.GetBytes(baslikP);
-                    ag.Write(gonderP, 0, gonderP.Length); ag.Write(altB, 0, altB.Length); ag.Flush();
+                    byte[] govde = Encoding.UTF8.GetBytes(durum);
+                    string cevapBasligi = "HTTP/1.1 " + (hazir ? "200 OK" : "500 Internal Server Error") + "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + govde.Length + "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
+                    byte[] cevap = Encoding.ASCII.GetBytes(cevapBasligi);
+                    ag.Write(cevap, 0, cevap.Length); ag.Write(govde, 0, govde.Length); ag.Flush();
                     if (hazir) { Thread.Sleep(1200); YenidenBaslat(); }
                     return;
                 }
                 bool adrGecerli = yol == "/" || yol.StartsWith("/?") || yol == "/index.html";
-                byte[] gondeAlt = adrGecerli ? sayfa : new byte[0];
+                byte[] icerik = adrGecerli ? sayfa : new byte[0];
                 string baslik = adrGecerli
                     ? "HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Encoding: gzip\r\n"
                     : "HTTP/1.1 404 Not Found\r\nContent-Type: text/plain\r\n";
-                baslik += "Content-Length: " + gondeAlt.Length + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n\r\n";
+                baslik += "Content-Length: " + icerik.Length + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n\r\n";
                 byte[] gonder = Encoding.ASCII.GetBytes(baslik);
                 ag.Write(gonder, 0, gonder.Length);
-                if (ilkSatir.StartsWith("GET")) ag.Write(gondeAlt, 0, gondeAlt.Length);
+                if (ilkSatir.StartsWith("GET")) ag.Write(icerik, 0, icerik.Length);
                 ag.Flush();
             }
         }
