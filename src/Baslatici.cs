@@ -124,9 +124,9 @@ internal static class Baslatici
             if (fi.Length < 204800L || ilk[0] != 0x4D || ilk[1] != 0x5A) { File.Delete(dosya); return "hata: İndirilen dosya geçerli bir program değil."; }
             if (sha != null && sha.Length == 64)
             {
-                byte[] h; using (SHA256 sa = SHA256.Create()) using (FileStream s = File.OpenRead(dosya)) h = sa.ComputeHash(s);
-                StringBuilder hs = new StringBuilder(); foreach (byte b in h) hs.Append(b.ToString("x2"));
-                if (!string.Equals(hs.ToString(), sha, StringComparison.OrdinalIgnoreCase)) { File.Delete(dosya); return "hata: Dosya özeti uyuşmuyor, güncelleme iptal edildi."; }
+                byte[] ozet; using (SHA256 sa = SHA256.Create()) using (FileStream s = File.OpenRead(dosya)) ozet = sa.ComputeHash(s);
+                StringBuilder ozetMetni = new StringBuilder(); foreach (byte b in ozet) ozetMetni.Append(b.ToString("x2"));
+                if (!string.Equals(ozetMetni.ToString(), sha, StringComparison.OrdinalIgnoreCase)) { File.Delete(dosya); return "hata: Dosya özeti uyuşmuyor, güncelleme iptal edildi."; }
             }
             // Dosyanın sürüm bilgisindeki şirket adı denetlenir.
             string ad = FileVersionInfo.GetVersionInfo(dosya).CompanyName ?? "";
